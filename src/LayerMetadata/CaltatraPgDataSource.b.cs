@@ -109,6 +109,16 @@ namespace LayerMetadata
 		public void RemoveLayer(string layerName) => _metadataCache.TryRemove(layerName, out _);
 
 		/// <summary>
+		/// Clears the layers registered in the cache.
+		/// </summary>
+		/// <returns>A task representing the operation.</returns>
+		public Task DropTablesAsync()
+		{
+			_metadataCache.Clear();
+			return Task.CompletedTask;
+		}
+
+		/// <summary>
 		/// Adds or updates the layer metadata.
 		/// </summary>
 		/// <param name="layer">The layer.</param>

@@ -86,47 +86,47 @@ namespace LayerMetadata
             }
             private static PgTypeInfo CreateGeometryInfo(PgSerializerOptions options, TypeInfoMapping mapping, bool requiresDataTypeName)
             {
-                return TypeInfoMappingHelpers.CreateInfo(mapping, options, new bl<CaltatraGeometry>(), null, true);
+                return TypeInfoMappingHelpers.CreateInfo(mapping, options, new PostgisGeometryConverter<CaltatraGeometry>(), null, true);
             }
 
             private static PgTypeInfo CreatePointInfo(PgSerializerOptions options, TypeInfoMapping mapping, bool requiresDataTypeName)
             {
-                return TypeInfoMappingHelpers.CreateInfo(mapping, options, new bl<CaltatraPoint>(), null, true);
+                return TypeInfoMappingHelpers.CreateInfo(mapping, options, new PostgisGeometryConverter<CaltatraPoint>(), null, true);
             }
 
             private static PgTypeInfo CreateLineSegmentInfo(PgSerializerOptions options, TypeInfoMapping mapping, bool requiresDataTypeName)
             {
-                return TypeInfoMappingHelpers.CreateInfo(mapping, options, new bl<CaltatraLineSegment>(), null, true);
+                return TypeInfoMappingHelpers.CreateInfo(mapping, options, new PostgisGeometryConverter<CaltatraLineSegment>(), null, true);
             }
 
             private static PgTypeInfo CreateLineStringInfo(PgSerializerOptions options, TypeInfoMapping mapping, bool requiresDataTypeName)
             {
-                return TypeInfoMappingHelpers.CreateInfo(mapping, options, new bl<CaltatraLineString>(), null, true);
+                return TypeInfoMappingHelpers.CreateInfo(mapping, options, new PostgisGeometryConverter<CaltatraLineString>(), null, true);
             }
 
             private static PgTypeInfo CreatePolygonInfo(PgSerializerOptions options, TypeInfoMapping mapping, bool requiresDataTypeName)
             {
-                return TypeInfoMappingHelpers.CreateInfo(mapping, options, new bl<CaltatraPolygon>(), null, true);
+                return TypeInfoMappingHelpers.CreateInfo(mapping, options, new PostgisGeometryConverter<CaltatraPolygon>(), null, true);
             }
 
             private static PgTypeInfo CreateMultiPointInfo(PgSerializerOptions options, TypeInfoMapping mapping, bool requiresDataTypeName)
             {
-                return TypeInfoMappingHelpers.CreateInfo(mapping, options, new bl<CaltatraMultiPoint>(), null, true);
+                return TypeInfoMappingHelpers.CreateInfo(mapping, options, new PostgisGeometryConverter<CaltatraMultiPoint>(), null, true);
             }
 
             private static PgTypeInfo CreateMultiLineStringInfo(PgSerializerOptions options, TypeInfoMapping mapping, bool requiresDataTypeName)
             {
-                return TypeInfoMappingHelpers.CreateInfo(mapping, options, new bl<CaltatraMultiLineString>(), null, true);
+                return TypeInfoMappingHelpers.CreateInfo(mapping, options, new PostgisGeometryConverter<CaltatraMultiLineString>(), null, true);
             }
 
             private static PgTypeInfo CreateMultiPolygonInfo(PgSerializerOptions options, TypeInfoMapping mapping, bool requiresDataTypeName)
             {
-                return TypeInfoMappingHelpers.CreateInfo(mapping, options, new bl<CaltatraMultiPolygon>(), null, true);
+                return TypeInfoMappingHelpers.CreateInfo(mapping, options, new PostgisGeometryConverter<CaltatraMultiPolygon>(), null, true);
             }
 
             private static PgTypeInfo CreateGeometryCollectionInfo(PgSerializerOptions options, TypeInfoMapping mapping, bool requiresDataTypeName)
             {
-                return TypeInfoMappingHelpers.CreateInfo(mapping, options, new bl<CaltatraGeometryCollection>(), null, true);
+                return TypeInfoMappingHelpers.CreateInfo(mapping, options, new PostgisGeometryConverter<CaltatraGeometryCollection>(), null, true);
             }
         }
 

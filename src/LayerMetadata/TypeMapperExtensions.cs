@@ -1,6 +1,5 @@
 using TelveLia.Core;
 using TelveLia.Core.CoordinateSystem;
-using TelveLia.Core.Data.Dml;
 using TelveLia.Core.Geometry;
 
 using Npgsql.Internal;

@@ -377,7 +377,7 @@ namespace TelveLia.Driver.Pg
         {
             // All stored settings for this layer replace the current fields in one pass. Nothing
             // is merged with values already held.
-            var metaData = await DataSource.GetLayerRegistry().ry(this._name).ConfigureAwait(false);
+            var metaData = await DataSource.GetLayerRegistry().GetLayerMetadataAsync(this._name).ConfigureAwait(false);
 
             this._keyField = metaData.KeyField;
             this._geometryField = metaData.GeometryField;
@@ -653,7 +653,7 @@ namespace TelveLia.Driver.Pg
                 // The option is written to the database before the registry is refreshed with this
                 // layer. Non-flat layers are changed only in memory.
                 await UpdateFieldOptionAsync(StringTable.GetString129(), alias, cancellationToken).ConfigureAwait(false);
-                DataSource.GetLayerRegistry().rx(this);
+                DataSource.GetLayerRegistry().AddOrUpdateLayer(this);
             }
         }
 
@@ -669,7 +669,7 @@ namespace TelveLia.Driver.Pg
             if (IsFlat())
             {
                 await UpdateFieldOptionAsync(StringTable.GetString130(), guid.ToString(), cancellationToken).ConfigureAwait(false);
-                DataSource.GetLayerRegistry().rx(this);
+                DataSource.GetLayerRegistry().AddOrUpdateLayer(this);
             }
         }
 
@@ -685,7 +685,7 @@ namespace TelveLia.Driver.Pg
             if (IsFlat())
             {
                 await UpdateFieldOptionAsync(StringTable.GetString137(), group, cancellationToken).ConfigureAwait(false);
-                DataSource.GetLayerRegistry().rx(this);
+                DataSource.GetLayerRegistry().AddOrUpdateLayer(this);
             }
         }
 
@@ -701,7 +701,7 @@ namespace TelveLia.Driver.Pg
             if (IsFlat())
             {
                 await UpdateFieldOptionAsync(StringTable.GetString134(), description, cancellationToken).ConfigureAwait(false);
-                DataSource.GetLayerRegistry().rx(this);
+                DataSource.GetLayerRegistry().AddOrUpdateLayer(this);
             }
         }
 
@@ -737,7 +737,7 @@ namespace TelveLia.Driver.Pg
                 this._geometryType = geometryType;
 
                 // The local value and the registry are updated only after the statement succeeds.
-                DataSource.GetLayerRegistry().rx(this);
+                DataSource.GetLayerRegistry().AddOrUpdateLayer(this);
             }
         }
 
@@ -798,7 +798,7 @@ namespace TelveLia.Driver.Pg
             // The new system is stored locally and in the registry only after every database step
             // has succeeded. A failure part-way can leave the indexes dropped.
             this._coordinateSystem = coordinateSystem;
-            DataSource.GetLayerRegistry().rx(this); //update cache
+            DataSource.GetLayerRegistry().AddOrUpdateLayer(this); //update cache
         }
 
         /// <summary>
