@@ -121,7 +121,8 @@ namespace TelveLia.Core.Data
             => RunAsync(commandText, cancellationToken, async c =>
             {
                 DataTable table = new();
-                table.Load(await c.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false));
+                using DbDataReader reader = await c.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
+                table.Load(reader);
                 return table;
             });
 
