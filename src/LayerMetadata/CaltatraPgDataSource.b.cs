@@ -126,8 +126,8 @@ namespace LayerMetadata
 		{
 			// The new instance is built eagerly even when the layer is already cached; an existing
 			// entry is updated in place, so readers holding it see the change field by field, not
-			// atomically. Name is not set here, so a fresh entry keeps its default Name.
-			var metadata = _metadataCache.GetOrAdd(layer.Name, new CaltatraLayerMetadata());
+			// atomically. A fresh entry gets the layer's name.
+			var metadata = _metadataCache.GetOrAdd(layer.Name, new CaltatraLayerMetadata { Name = layer.Name });
 			metadata.KeyField = layer.KeyField;
 			metadata.GeometryField = layer.GeometryField;
 			metadata.GeometryType = layer.GeometryType;

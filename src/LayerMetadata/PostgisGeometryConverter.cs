@@ -78,7 +78,7 @@ internal class PostgisGeometryConverter<T> : PgStreamingConverter<T> where T : I
         WithZ = 2147483648U,
     }
 
-    private async ValueTask<ICaltatraGeometry> ReadGeometry(bool isAsync, PgReader reader, CancellationToken cancellationToken)
+    private async ValueTask<ICaltatraGeometry> ReadGeometry(bool isAsync, PgReader reader, CancellationToken cancellationToken, ICaltatraCoordinateSystem? collectionSystem = null)
     {
         // The reader must hold the bytes before they are read synchronously. This buffers one
         // byte-order byte plus the 32-bit type word.
@@ -92,22 +92,23 @@ internal class PostgisGeometryConverter<T> : PgStreamingConverter<T> where T : I
         {
             await BufferAsync(isAsync, reader, Int32Size, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
             int srid = ReadInt32(reader, littleEndian);
-            // An SRID of 0 gets the same geographic system as a value that carries no SRID.
-            coordinateSystem = ((srid != 0) ? TelveLia.Core.CaltatraSrPg.GetOrCargo(srid) : CaltatraSr.GetGeographic());
+            // An SRID of 0 gets the same system as a value that carries no SRID.
+            coordinateSystem = ((srid != 0) ? TelveLia.Core.CaltatraSrPg.GetOrCargo(srid) : collectionSystem ?? CaltatraSr.GetGeographic());
         }
         else
         {
-            coordinateSystem = CaltatraSr.GetGeographic();
+            coordinateSystem = collectionSystem ?? CaltatraSr.GetGeographic();
         }
 
-        ICaltatraGeometry geometry = await ReadGeometryBody(isAsync, reader, flags, littleEndian, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        ICaltatraGeometry geometry = await ReadGeometryBody(isAsync, reader, flags, littleEndian, cancellationToken, coordinateSystem).ConfigureAwait(continueOnCapturedContext: false);
         // The system is set only after the body is read. Members of a geometry collection go
-        // through this method on their own, so each takes its system from its own header.
+        // through this method on their own: a member whose header carries an SRID takes its
+        // own system, any other the collection's; outside a collection, no SRID means geographic.
         geometry.CoordinateSystem = coordinateSystem;
         return geometry;
     }
 
-    private async ValueTask<ICaltatraGeometry> ReadGeometryBody(bool isAsync, PgReader reader, GeometryFlags flags, bool littleEndian, CancellationToken cancellationToken)
+    private async ValueTask<ICaltatraGeometry> ReadGeometryBody(bool isAsync, PgReader reader, GeometryFlags flags, bool littleEndian, CancellationToken cancellationToken, ICaltatraCoordinateSystem coordinateSystem)
     {
         return (flags & GeometryFlags.TypeMask) switch
         {
@@ -117,7 +118,7 @@ internal class PostgisGeometryConverter<T> : PgStreamingConverter<T> where T : I
             GeometryFlags.MultiPoint => await ReadMultiPoint(isAsync, reader, flags, littleEndian, cancellationToken).ConfigureAwait(continueOnCapturedContext: false),
             GeometryFlags.MultiLineString => await ReadMultiLineString(isAsync, reader, flags, littleEndian, cancellationToken).ConfigureAwait(continueOnCapturedContext: false),
             GeometryFlags.MultiPolygon => await ReadMultiPolygon(isAsync, reader, flags, littleEndian, cancellationToken).ConfigureAwait(continueOnCapturedContext: false),
-            GeometryFlags.GeometryCollection => await ReadGeometryCollection(isAsync, reader, flags, littleEndian, cancellationToken).ConfigureAwait(continueOnCapturedContext: false),
+            GeometryFlags.GeometryCollection => await ReadGeometryCollection(isAsync, reader, flags, littleEndian, cancellationToken, coordinateSystem).ConfigureAwait(continueOnCapturedContext: false),
             _ => throw UnknownGeometryType(),
         };
     }
@@ -142,12 +143,12 @@ internal class PostgisGeometryConverter<T> : PgStreamingConverter<T> where T : I
 
     private async ValueTask<ICaltatraPolygon> ReadPolygon(bool isAsync, PgReader reader, GeometryFlags flags, bool littleEndian, CancellationToken cancellationToken)
     {
-        // Assumes at least one ring. The first ring is always read as the shell and the remaining
-        // count - 1 become holes.
+        // The first ring is read as the shell and the remaining count - 1 become holes. An empty
+        // polygon has no rings and gets an empty shell.
         await BufferAsync(isAsync, reader, Int32Size, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
         int count = ReadInt32(reader, littleEndian);
-        ICaltatraLinearRing shell = await ReadLinearRing(isAsync, reader, flags, littleEndian, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-        ICaltatraLinearRing[] holes = new ICaltatraLinearRing[count - 1];
+        ICaltatraLinearRing shell = count == 0 ? new CaltatraLinearRing([]) : await ReadLinearRing(isAsync, reader, flags, littleEndian, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        ICaltatraLinearRing[] holes = new ICaltatraLinearRing[Math.Max(count - 1, 0)];
         for (int j = 0; j < holes.Length; j++)
         {
             holes[j] = await ReadLinearRing(isAsync, reader, flags, littleEndian, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
@@ -206,14 +207,14 @@ internal class PostgisGeometryConverter<T> : PgStreamingConverter<T> where T : I
         return new MultiPolygonStorage(polygons);
     }
 
-    private async ValueTask<ICaltatraGeometryCollection> ReadGeometryCollection(bool isAsync, PgReader reader, GeometryFlags flags, bool littleEndian, CancellationToken cancellationToken)
+    private async ValueTask<ICaltatraGeometryCollection> ReadGeometryCollection(bool isAsync, PgReader reader, GeometryFlags flags, bool littleEndian, CancellationToken cancellationToken, ICaltatraCoordinateSystem coordinateSystem)
     {
         await BufferAsync(isAsync, reader, Int32Size, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
         int count = ReadInt32(reader, littleEndian);
         ICaltatraGeometry[] geometries = new ICaltatraGeometry[count];
         for (int j = 0; j < count; j++)
         {
-            geometries[j] = await ReadGeometry(isAsync, reader, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+            geometries[j] = await ReadGeometry(isAsync, reader, cancellationToken, coordinateSystem).ConfigureAwait(continueOnCapturedContext: false);
         }
 
         return new GeometryCollectionStorage(geometries);

@@ -47,8 +47,8 @@ namespace TelveLia.Driver.Pg
             if (string.IsNullOrEmpty(relationStr))
                 return;
             // The parameter name is the geometry field plus a random number from
-            // CaltatraRandom.RandomNumber(1, 100), e.g. "geom57", so a geometry and an envelope filter
-            // on one command usually get different names.
+            // CaltatraRandom.RandomNumber(1, 100), e.g. "geom57"; the envelope filter draws from
+            // 101 to 200, so a geometry and an envelope filter on one command get different names.
             NpgsqlParameter geomParam = new NpgsqlParameter()
             {
                 ParameterName = $"{_layer.GeometryField}{CaltatraRandom.RandomNumber(1, 100)}",
@@ -84,7 +84,7 @@ namespace TelveLia.Driver.Pg
                 return;
             NpgsqlParameter geomParam = new NpgsqlParameter()
             {
-                ParameterName = $"{_layer.GeometryField}{CaltatraRandom.RandomNumber(1, 100)}",
+                ParameterName = $"{_layer.GeometryField}{CaltatraRandom.RandomNumber(101, 200)}",
                 NpgsqlDbType = NpgsqlDbType.Geometry,
                 Value = polygon
             };

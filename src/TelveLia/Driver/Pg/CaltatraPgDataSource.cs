@@ -274,18 +274,21 @@ namespace TelveLia.Driver.Pg
 
         public virtual async Task StopEditingAsync(bool save, CancellationToken cancellationToken = default)
         {
-            await using (transaction.ConfigureAwait(false))
+            // The session's transaction and the connection opened for it end here, even when the
+            // commit or rollback throws.
+            NpgsqlTransaction stopping = transaction;
+            transaction = null;
+            await using (stopping.Connection.ConfigureAwait(false))
+            await using (stopping.ConfigureAwait(false))
             {
                 if (save)
                 {
-                    await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+                    await stopping.CommitAsync(cancellationToken).ConfigureAwait(false);
                 }
                 else
                 {
-                    await transaction.RollbackAsync(cancellationToken).ConfigureAwait(false);
+                    await stopping.RollbackAsync(cancellationToken).ConfigureAwait(false);
                 }
-
-                transaction = null;
             }
         }
 

@@ -211,6 +211,12 @@ public class CaltatraPgEdit : CaltatraAbstractEdit
             }
             else if (transactionType == TransactionType.Update)
             {
+                // A feature with no changed field has nothing to set, so the update is a no-op.
+                if (_columns.Count == 0)
+                {
+                    return;
+                }
+
                 var parameters = new List<string>();
                 // Columns and parameters are paired by index, so both lists must stay the same
                 // length and order as Makeparameters added them.
