@@ -81,20 +81,20 @@ namespace LayerMetadata
 		public async Task<CaltatraLayerMetadata> GetLayerMetadataAsync(string layerName)
 		{
 			// Use GetOrAdd to ensure atomicity when fetching/adding metadata
-			var bIsAdded = false;
+			var isAdded = false;
 			// The factory runs outside any lock and may run more than once under contention; only
 			// one result is stored, so a flag set by a discarded call can still trigger a fetch
 			// while another caller gets the same instance back.
 			var metadata = _metadataCache.GetOrAdd(layerName, key => // key is the same as layerName here
 			   {
-				   bIsAdded = true;
+				   isAdded = true;
 				   return new CaltatraLayerMetadata { Name = layerName }; // Add a basic structure immediately
 			   });
 
 			// If the metadata was just created, fetch the details asynchronously
 			// Note: This might lead to multiple concurrent fetches for the same layer if
 			// multiple threads call this before the first fetch completes.
-			if (bIsAdded)
+			if (isAdded)
 				await LoadLayerAsync(layerName).ConfigureAwait(false);
 			// The entry is returned after LoadLayerAsync, but the loaders write into whatever
 			// instance is in the cache for the name; if the entry was removed or replaced
@@ -275,14 +275,14 @@ namespace LayerMetadata
 						metadata.CoordinateSystem = CaltatraFactoryFinder.CoordinateSystemAuthorityFactory.CreateCoordinateSystem(spatialReferenceId);
 						continue;
 					}
-					var query2 = String.Format(StringTable.GetString143(), spatialReferenceId);
+					var wktQuery = String.Format(StringTable.GetString143(), spatialReferenceId);
 					// One extra round trip per layer whose id the factory does not know.
-					var scalar2 = DbConvert.ToString(await _dataSource.ExecuteScalarAsync(query2, default(CancellationToken)).ConfigureAwait(false));
+					var wkt = DbConvert.ToString(await _dataSource.ExecuteScalarAsync(wktQuery, default(CancellationToken)).ConfigureAwait(false));
 					// A WKT that fails to parse leaves the coordinate system as it was, which may
 					// be the null system set above or a value from an earlier load.
 					try
 					{
-						metadata.CoordinateSystem = CaltatraFactoryFinder.CoordinateSystemFactory.CreateFromWkt(scalar2);
+						metadata.CoordinateSystem = CaltatraFactoryFinder.CoordinateSystemFactory.CreateFromWkt(wkt);
 					}
 					catch
 					{ }
@@ -304,11 +304,11 @@ namespace LayerMetadata
 			using var table = await _dataSource.ExecuteTableAsync(query, default(CancellationToken)).ConfigureAwait(false);
 			foreach (DataRow row in table.Rows)
 			{
-				var layername = DbConvert.ToString(row[0]);
+				var name = DbConvert.ToString(row[0]);
 				// A database null becomes a null KeyField, clearing any key field set earlier,
 				// rather than an empty string.
 				var keyField = DbConvert.IsDbNull(row[1]) ? null : DbConvert.ToString(row[1]);
-				var metadata = _metadataCache.GetOrAdd(layername, new CaltatraLayerMetadata());
+				var metadata = _metadataCache.GetOrAdd(name, new CaltatraLayerMetadata());
 				metadata.KeyField = keyField;
 			}
 		}
@@ -325,12 +325,12 @@ namespace LayerMetadata
 			var connectionStringBuilder = _dataSource.GetConnectionStringBuilder();
 			// Quotes each lower-cased name with StringTable.GetString140 and joins them with
 			// StringTable.GetString5 to form the column list passed to the query.
-			var spQuery = String.Format(StringTable.GetString151(), connectionStringBuilder.Database, connectionStringBuilder.SearchPath, string.Join(StringTable.GetString5(), targetColumnNames.Select(s => StringTable.GetString140() + s + StringTable.GetString140())));
+			var query = String.Format(StringTable.GetString151(), connectionStringBuilder.Database, connectionStringBuilder.SearchPath, string.Join(StringTable.GetString5(), targetColumnNames.Select(s => StringTable.GetString140() + s + StringTable.GetString140())));
 			// Reuses the same layer filter suffix as the geometry query, so both queries must name
 			// the table column the same way.
 			if (layerName != null)
-				spQuery += String.Format(StringTable.GetString147(), EscapeLiteral(layerName));
-			using var table = await _dataSource.ExecuteTableAsync(spQuery, default(CancellationToken)).ConfigureAwait(false);
+				query += String.Format(StringTable.GetString147(), EscapeLiteral(layerName));
+			using var table = await _dataSource.ExecuteTableAsync(query, default(CancellationToken)).ConfigureAwait(false);
 
 			foreach (DataRow row in table.Rows)
 			{
