@@ -5,7 +5,6 @@ using Npgsql.Internal;
 using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;
-using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -278,7 +277,7 @@ internal class PostgisGeometryConverter<T> : PgStreamingConverter<T> where T : I
     ? BitConverter.Int64BitsToDouble(BinaryPrimitives.ReverseEndianness(BitConverter.DoubleToInt64Bits(reader.ReadDouble())))
     : reader.ReadDouble();
 
-    private Exception UnknownGeometryType() => throw new InvalidOperationException(StringTable.GetString49());
+    private Exception UnknownGeometryType() => new InvalidOperationException(StringTable.GetString49());
 
     private async ValueTask WriteGeometry(bool isAsync, PgWriter writer, ICaltatraGeometry geometry, CancellationToken cancellationToken = default(CancellationToken))
     {
@@ -302,7 +301,7 @@ internal class PostgisGeometryConverter<T> : PgStreamingConverter<T> where T : I
         }
 
         // A Z of exactly 0 counts as having no height, so a point at z = 0 is written as 2D.
-        if (geometry is ICaltatraPoint caltatraPoint && caltatraPoint.Z != 0d)
+        if (geometry is ICaltatraPoint point && point.Z != 0d)
         {
             flags |= GeometryFlags.WithZ;
         }
@@ -310,19 +309,19 @@ internal class PostgisGeometryConverter<T> : PgStreamingConverter<T> where T : I
         // A line gets WithZ only when all its coordinates agree and carry a nonzero Z. A polygon
         // below is judged by its shell alone. Multi shapes and collections never set WithZ here;
         // their members carry it in their own headers.
-        if (geometry is ICaltatraLineString caltatraLineString && !HasMixedDimensions(caltatraLineString.Coordinates, out bool lineHasZ) && lineHasZ)
+        if (geometry is ICaltatraLineString lineString && !HasMixedDimensions(lineString.Coordinates, out bool lineHasZ) && lineHasZ)
         {
             flags |= GeometryFlags.WithZ;
         }
 
-        if (geometry is ICaltatraPolygon caltatraPolygon && !HasMixedDimensions(((ICaltatraLineString)caltatraPolygon.Shell).Coordinates, out bool shellHasZ) && shellHasZ)
+        if (geometry is ICaltatraPolygon polygon && !HasMixedDimensions(polygon.Shell.Coordinates, out bool shellHasZ) && shellHasZ)
         {
             flags |= GeometryFlags.WithZ;
         }
 
         // With an SRID the header is 9 bytes: byte order 1, type word 4, SRID 4. Without it the
         // header is 5 bytes.
-        int size = (HasSrid(flags) ? CollectionHeaderSize : HeaderSize);
+        int size = HasSrid(flags) ? HeaderSize + Int32Size : HeaderSize;
         if (writer.ShouldFlush(size))
         {
             await FlushAsync(isAsync, writer, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
@@ -420,10 +419,10 @@ internal class PostgisGeometryConverter<T> : PgStreamingConverter<T> where T : I
         // The ring count includes the shell, which is written first. The reader relies on that
         // order.
         writer.WriteInt32(1 + polygon.Holes.Count);
-        await WriteLineString(isAsync, writer, (ICaltatraLineString)polygon.Shell, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        await WriteLineString(isAsync, writer, polygon.Shell, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
         foreach (ICaltatraLinearRing hole in polygon.Holes)
         {
-            await WriteLineString(isAsync, writer, (ICaltatraLineString)hole, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+            await WriteLineString(isAsync, writer, hole, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
         }
     }
 
@@ -488,7 +487,7 @@ internal class PostgisGeometryConverter<T> : PgStreamingConverter<T> where T : I
         for (int j = 0; j < count; j++)
         {
             // A member's Z flag comes from its shell alone, as for a single polygon.
-            HasMixedDimensions(((ICaltatraLineString)multiPolygon[j].Shell).Coordinates, out bool hasZ);
+            HasMixedDimensions(multiPolygon[j].Shell.Coordinates, out bool hasZ);
             if (writer.ShouldFlush(HeaderSize))
             {
                 await FlushAsync(isAsync, writer, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
@@ -533,7 +532,7 @@ internal class PostgisGeometryConverter<T> : PgStreamingConverter<T> where T : I
     /// </summary>
     private Size GetGeometrySize(SizeContext context, ICaltatraGeometry geometry, ref object? writeState)
     {
-        return (Size)(geometry.GeometryType switch
+        return geometry.GeometryType switch
         {
             CaltatraGeometryType.Point => GetPointSize((ICaltatraPoint)geometry),
             CaltatraGeometryType.LineString => GetLineStringSize((ICaltatraLineString)geometry),
@@ -543,7 +542,7 @@ internal class PostgisGeometryConverter<T> : PgStreamingConverter<T> where T : I
             CaltatraGeometryType.MultiPolygon => GetMultiPolygonSize((ICaltatraMultiPolygon)geometry),
             CaltatraGeometryType.GeometryCollection => GetGeometryCollectionSize(context, (ICaltatraGeometryCollection)geometry, ref writeState),
             _ => throw UnknownGeometryType(),
-        });
+        };
     }
 
     private Size GetPointSize(ICaltatraPoint point, bool includeSrid = true)
@@ -551,13 +550,13 @@ internal class PostgisGeometryConverter<T> : PgStreamingConverter<T> where T : I
         bool hasZ = point.Z != 0d;
         // 5 header bytes plus 16 or 24 for the coordinate. For example, an XYZ point with an SRID
         // takes 5 + 24 + 4 = 33.
-        Size val = Size.Create(5 + GetCoordinateSize(hasZ));
-        if (includeSrid && ((ICaltatraGeometry)point).CoordinateSystem!.AuthorityCode != 0)
+        Size size = Size.Create(HeaderSize + GetCoordinateSize(hasZ));
+        if (includeSrid && point.CoordinateSystem!.AuthorityCode != 0)
         {
-            val = val.Combine(4);
+            size = size.Combine(Int32Size);
         }
 
-        return val;
+        return size;
     }
 
     private Size GetLineStringSize(ICaltatraLineString lineString, bool includeSrid = true)
@@ -572,13 +571,13 @@ internal class PostgisGeometryConverter<T> : PgStreamingConverter<T> where T : I
 
         // 9 is the header plus the 32-bit point count. For example, 3 XYZ points with an SRID take
         // 9 + 3 * 24 + 4 = 85.
-        Size val = Size.Create(9 + coordinates.Count * GetCoordinateSize(hasZ));
-        if (includeSrid && ((ICaltatraGeometry)lineString).CoordinateSystem!.AuthorityCode != 0)
+        Size size = Size.Create(HeaderSize + Int32Size + coordinates.Count * GetCoordinateSize(hasZ));
+        if (includeSrid && lineString.CoordinateSystem!.AuthorityCode != 0)
         {
-            val = val.Combine(4);
+            size = size.Combine(Int32Size);
         }
 
-        return val;
+        return size;
     }
 
     private Size GetPolygonSize(ICaltatraPolygon polygon, bool includeSrid = true)
@@ -587,32 +586,20 @@ internal class PostgisGeometryConverter<T> : PgStreamingConverter<T> where T : I
         ICaltatraLinearRingList holes = polygon.Holes;
         // Builds one list with the shell at index 0 followed by the holes, so the loop below can
         // treat the shell as the ring that sets the Z mode.
-        List<ICaltatraLinearRing> list = new List<ICaltatraLinearRing>();
-        CollectionsMarshal.SetCount(list, 1 + holes.Count);
-        Span<ICaltatraLinearRing> span = CollectionsMarshal.AsSpan(list);
-        int num = 0;
-        span[num] = shell;
-        num++;
-        foreach (ICaltatraLinearRing item in holes)
-        {
-            span[num] = item;
-            num++;
-        }
-
-        List<ICaltatraLinearRing> rings = list;
+        List<ICaltatraLinearRing> rings = [shell, .. holes];
         // 9 is the header plus the ring count, and each ring adds its own 4-byte point count. For
         // example, a 2D shell of 5 points with one 4-point hole and no SRID takes 9 + 8 + 9 * 16 =
         // 161.
-        Size val = Size.Create(9 + 4 * rings.Count);
-        if (includeSrid && ((ICaltatraGeometry)polygon).CoordinateSystem!.AuthorityCode != 0)
+        Size size = Size.Create(HeaderSize + Int32Size + Int32Size * rings.Count);
+        if (includeSrid && polygon.CoordinateSystem!.AuthorityCode != 0)
         {
-            val = val.Combine(4);
+            size = size.Combine(Int32Size);
         }
 
         bool hasZ = false;
         for (int j = 0; j < rings.Count; j++)
         {
-            ICaltatraCoordinateList coordinates = ((ICaltatraLineString)rings[j]).Coordinates;
+            ICaltatraCoordinateList coordinates = rings[j].Coordinates;
             if (HasMixedDimensions(coordinates, out var ringHasZ))
             {
                 throw InvalidGeometry(StringTable.GetString51());
@@ -630,71 +617,71 @@ internal class PostgisGeometryConverter<T> : PgStreamingConverter<T> where T : I
                 hasZ = ringHasZ;
             }
 
-            val = val.Combine(coordinates.Count * GetCoordinateSize(hasZ));
+            size = size.Combine(coordinates.Count * GetCoordinateSize(hasZ));
         }
 
-        return val;
+        return size;
     }
 
     private Size GetMultiPointSize(ICaltatraMultiPoint multiPoint)
     {
         // Header plus member count. Members are sized without an SRID because their written
         // headers omit it.
-        Size val = Size.Create(9);
-        if (((ICaltatraGeometry)multiPoint).CoordinateSystem!.AuthorityCode != 0)
+        Size size = Size.Create(CollectionHeaderSize);
+        if (multiPoint.CoordinateSystem!.AuthorityCode != 0)
         {
-            val = val.Combine(4);
+            size = size.Combine(Int32Size);
         }
 
         int count = ((ICaltatraGeometryCollection)multiPoint).Count;
         for (int j = 0; j < count; j++)
         {
-            val = val.Combine(GetPointSize(multiPoint[j], includeSrid: false));
+            size = size.Combine(GetPointSize(multiPoint[j], includeSrid: false));
         }
 
-        return val;
+        return size;
     }
 
     private Size GetMultiLineStringSize(ICaltatraMultiLineString multiLineString)
     {
-        Size val = Size.Create(9);
-        if (((ICaltatraGeometry)multiLineString).CoordinateSystem!.AuthorityCode != 0)
+        Size size = Size.Create(CollectionHeaderSize);
+        if (multiLineString.CoordinateSystem!.AuthorityCode != 0)
         {
-            val = val.Combine(4);
+            size = size.Combine(Int32Size);
         }
 
         int count = ((ICaltatraGeometryCollection)multiLineString).Count;
         for (int j = 0; j < count; j++)
         {
-            val = val.Combine(GetLineStringSize(multiLineString[j], includeSrid: false));
+            size = size.Combine(GetLineStringSize(multiLineString[j], includeSrid: false));
         }
 
-        return val;
+        return size;
     }
 
     private Size GetMultiPolygonSize(ICaltatraMultiPolygon multiPolygon)
     {
-        Size val = Size.Create(9);
-        if (((ICaltatraGeometry)multiPolygon).CoordinateSystem!.AuthorityCode != 0)
+        Size size = Size.Create(CollectionHeaderSize);
+        if (multiPolygon.CoordinateSystem!.AuthorityCode != 0)
         {
-            val = val.Combine(4);
+            size = size.Combine(Int32Size);
         }
 
         int count = ((ICaltatraGeometryCollection)multiPolygon).Count;
         for (int j = 0; j < count; j++)
         {
-            val = val.Combine(GetPolygonSize(multiPolygon[j], includeSrid: false));
+            size = size.Combine(GetPolygonSize(multiPolygon[j], includeSrid: false));
         }
 
-        return val;
+        return size;
     }
 
     private Size GetGeometryCollectionSize(SizeContext context, ICaltatraGeometryCollection collection, ref object? writeState)
     {
-        Size val = Size.Create(9);
-        if (((ICaltatraGeometry)collection).CoordinateSystem!.AuthorityCode != 0)
+        Size size = Size.Create(CollectionHeaderSize);
+        if (collection.CoordinateSystem!.AuthorityCode != 0)
         {
-            val = val.Combine(4);
+            size = size.Combine(Int32Size);
         }
 
         int count = collection.Count;
@@ -702,37 +689,37 @@ internal class PostgisGeometryConverter<T> : PgStreamingConverter<T> where T : I
         {
             // Unlike the multi shapes, members are sized with their own SRID, since WriteGeometry
             // writes one for each member that has a nonzero authority code.
-            val = val.Combine(GetGeometrySize(context, collection[j], ref writeState));
+            size = size.Combine(GetGeometrySize(context, collection[j], ref writeState));
         }
 
-        return val;
+        return size;
     }
 
     private int GetCoordinateSize(bool hasZ)
     {
         if (!hasZ)
         {
-            return 16;
+            return XySize;
         }
 
-        return 24;
+        return XyzSize;
     }
 
     private int GetCoordinateSize(GeometryFlags flags)
     {
         // Counts M as well, because on read M occupies space even though it is discarded.
-        int num = 16;
+        int size = XySize;
         if (HasZ(flags))
         {
-            num += 8;
+            size += sizeof(double);
         }
 
         if (HasM(flags))
         {
-            num += 8;
+            size += sizeof(double);
         }
 
-        return num;
+        return size;
     }
 
     private bool HasSrid(GeometryFlags flags)
