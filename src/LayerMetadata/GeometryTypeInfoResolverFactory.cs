@@ -30,8 +30,8 @@ namespace LayerMetadata
 
             private static TypeInfoMappingCollection AddArrayMappings(TypeInfoMappingCollection collection)
             {
-                string[] array = new string[2] { Queries.StringTable.GetString165(), Queries.StringTable.GetString166() };
-                foreach (string dataTypeName in array)
+                string[] dataTypeNames = new string[2] { Queries.StringTable.GetString165(), Queries.StringTable.GetString166() };
+                foreach (string dataTypeName in dataTypeNames)
                 {
                     collection.AddArrayType<CaltatraGeometry>(dataTypeName);
                     collection.AddArrayType<CaltatraPoint>(dataTypeName);
@@ -66,21 +66,21 @@ namespace LayerMetadata
 
             private static TypeInfoMappingCollection AddMappings(TypeInfoMappingCollection collection, bool useAlternateAsDefault)
             {
-                MatchRequirement matchRequirement = ((!useAlternateAsDefault) ? MatchRequirement.Single : MatchRequirement.DataTypeName);
-                MatchRequirement matchRequirement2 = (useAlternateAsDefault ? MatchRequirement.Single : MatchRequirement.DataTypeName);
-                string[] array = new string[2] { Queries.StringTable.GetString165(), Queries.StringTable.GetString166() };
-                foreach (string dataTypeName in array)
+                MatchRequirement primaryRequirement = ((!useAlternateAsDefault) ? MatchRequirement.Single : MatchRequirement.DataTypeName);
+                MatchRequirement alternateRequirement = (useAlternateAsDefault ? MatchRequirement.Single : MatchRequirement.DataTypeName);
+                string[] dataTypeNames = new string[2] { Queries.StringTable.GetString165(), Queries.StringTable.GetString166() };
+                foreach (string dataTypeName in dataTypeNames)
                 {
-                    MatchRequirement matchRequirement3 = ((dataTypeName == Queries.StringTable.GetString165()) ? matchRequirement : matchRequirement2);
-                    collection.AddType<CaltatraGeometry>(dataTypeName, CreateGeometryInfo, matchRequirement3);
-                    collection.AddType<CaltatraPoint>(dataTypeName, CreatePointInfo, matchRequirement3);
-                    collection.AddType<CaltatraLineSegment>(dataTypeName, CreateLineSegmentInfo, matchRequirement3);
-                    collection.AddType<CaltatraLineString>(dataTypeName, CreateLineStringInfo, matchRequirement3);
-                    collection.AddType<CaltatraPolygon>(dataTypeName, CreatePolygonInfo, matchRequirement3);
-                    collection.AddType<CaltatraMultiPoint>(dataTypeName, CreateMultiPointInfo, matchRequirement3);
-                    collection.AddType<CaltatraMultiLineString>(dataTypeName, CreateMultiLineStringInfo, matchRequirement3);
-                    collection.AddType<CaltatraMultiPolygon>(dataTypeName, CreateMultiPolygonInfo, matchRequirement3);
-                    collection.AddType<CaltatraGeometryCollection>(dataTypeName, CreateGeometryCollectionInfo, matchRequirement3);
+                    MatchRequirement matchRequirement = ((dataTypeName == Queries.StringTable.GetString165()) ? primaryRequirement : alternateRequirement);
+                    collection.AddType<CaltatraGeometry>(dataTypeName, CreateGeometryInfo, matchRequirement);
+                    collection.AddType<CaltatraPoint>(dataTypeName, CreatePointInfo, matchRequirement);
+                    collection.AddType<CaltatraLineSegment>(dataTypeName, CreateLineSegmentInfo, matchRequirement);
+                    collection.AddType<CaltatraLineString>(dataTypeName, CreateLineStringInfo, matchRequirement);
+                    collection.AddType<CaltatraPolygon>(dataTypeName, CreatePolygonInfo, matchRequirement);
+                    collection.AddType<CaltatraMultiPoint>(dataTypeName, CreateMultiPointInfo, matchRequirement);
+                    collection.AddType<CaltatraMultiLineString>(dataTypeName, CreateMultiLineStringInfo, matchRequirement);
+                    collection.AddType<CaltatraMultiPolygon>(dataTypeName, CreateMultiPolygonInfo, matchRequirement);
+                    collection.AddType<CaltatraGeometryCollection>(dataTypeName, CreateGeometryCollectionInfo, matchRequirement);
                 }
                 return collection;
             }
