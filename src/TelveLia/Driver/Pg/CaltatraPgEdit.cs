@@ -10,7 +10,6 @@ using LayerMetadata;
 using TelveLia.Core;
 using TelveLia.Core.Caching;
 using TelveLia.Core.Data;
-using TelveLia.Core.Data.Media;
 using TelveLia.Core.Geometry;
 using TelveLia.Core.Style;
 
@@ -73,7 +72,7 @@ public class CaltatraPgEdit : CaltatraAbstractEdit
             return;
         }
 
-        // Both lists are rebuilt on every call because Makeparameters appends to them, so stale
+        // Both lists are rebuilt on every call because MakeParameters appends to them, so stale
         // entries from an earlier edit would leak into this statement.
         _columns = [];
         _parameters = [];
@@ -134,7 +133,7 @@ public class CaltatraPgEdit : CaltatraAbstractEdit
             // Selection and media are updated only after the row delete succeeds; if the command
             // throws, both stay as they were.
             _targetLayer.SelectionSet.Remove(featureId);
-            await ((ICaltatraMediaManager)_targetLayer).DeleteMediaByFeatureIdAsync(featureId, cancellationToken)
+            await _targetLayer.DeleteMediaByFeatureIdAsync(featureId, cancellationToken)
                 .ConfigureAwait(false);
 
             var e = new CaltatraFeatureEventArgs(feature);
@@ -174,22 +173,22 @@ public class CaltatraPgEdit : CaltatraAbstractEdit
             // Parameters are built from the calculated copy, while the key lookup, returned id and
             // change reset below all act on the source feature.
             ICaltatraFeature feature = CreateCalculatedFeature(sourceFeature, transactionType);
-            Makeparameters(feature, command);
+            MakeParameters(feature, command);
             string q = null;
-            bool bKey = false;
+            bool generateKey = false;
             if (transactionType == TransactionType.Insert)
             {
                 if (!string.IsNullOrEmpty(sourceFeature.Layer.KeyField))
                 {
                     // A key is generated only when the caller left the key field unset; a supplied
                     // key is written as given.
-                    bKey = !IsFieldSet(sourceFeature, sourceFeature.Layer.KeyField);
+                    generateKey = !IsFieldSet(sourceFeature, sourceFeature.Layer.KeyField);
                 }
 
                 var fields = string.Join(StringTable.GetString88(), _columns.ToArray());
                 var parameters = string.Join(StringTable.GetString88(), _parameters.ToArray());
-                bool autoIncrement = ((CaltatraAbstractDbLayer)_targetLayer).AutoIncrement;
-                if (bKey)
+                bool autoIncrement = _targetLayer.AutoIncrement;
+                if (generateKey)
                 {
                     var query = autoIncrement
                         ? StringTable.GetString90()
@@ -219,7 +218,7 @@ public class CaltatraPgEdit : CaltatraAbstractEdit
 
                 var parameters = new List<string>();
                 // Columns and parameters are paired by index, so both lists must stay the same
-                // length and order as Makeparameters added them.
+                // length and order as MakeParameters added them.
                 for (int i = 0; i < _columns.Count; i++)
                 {
                     parameters.Add(_columns[i] + StringTable.GetString93() + _parameters[i]);
@@ -235,13 +234,13 @@ public class CaltatraPgEdit : CaltatraAbstractEdit
 
             // Only the generated-key insert reads a scalar back, and that value becomes the
             // feature id, so the statement must return the new key as its first column.
-            if (bKey && !string.IsNullOrEmpty(sourceFeature.Layer.KeyField))
+            if (generateKey && !string.IsNullOrEmpty(sourceFeature.Layer.KeyField))
             {
-                var retobj = await command.ExecuteScalarAsync(cancellationToken)
+                var newKey = await command.ExecuteScalarAsync(cancellationToken)
                     .ConfigureAwait(false);
                 // Convert.ToInt32 turns a DBNull result into 0 and throws on values outside the
                 // Int32 range.
-                sourceFeature.FeatureId = Convert.ToInt32(retobj);
+                sourceFeature.FeatureId = Convert.ToInt32(newKey);
             }
             else
             {
@@ -280,7 +279,7 @@ public class CaltatraPgEdit : CaltatraAbstractEdit
     /// Adds a parameter only for changed fields, so an update writes just those columns, and an
     /// unchanged feature produces empty column and parameter lists.
     /// </summary>
-    private void Makeparameters(ICaltatraFeature feature, IDbCommand command)
+    private void MakeParameters(ICaltatraFeature feature, IDbCommand command)
     {
         foreach (var field in feature.Schema.Fields)
         {
@@ -327,12 +326,12 @@ public class CaltatraPgEdit : CaltatraAbstractEdit
 
             // Only the layer's geometry column gets the explicit Geometry type; other
             // geometry-valued fields keep the type the provider infers.
-            bool sridParam = string.CompareOrdinal(fieldName, _targetLayer.GeometryField) == 0;
+            bool isGeometryField = string.CompareOrdinal(fieldName, _targetLayer.GeometryField) == 0;
             _columns.Add(_driver.GetColumnPrefix(fieldName));
             _parameters.Add(_driver.GetParamaterPrefix(fieldName));
             var param = (NpgsqlParameter)command.CreateParameter();
             param.ParameterName = fieldName;
-            if (sridParam)
+            if (isGeometryField)
             {
                 param.NpgsqlDbType = NpgsqlTypes.NpgsqlDbType.Geometry;
             }
