@@ -35,23 +35,23 @@ namespace TelveLia.Driver.Pg
             Field,
             Index,
         }
-        public static string ConvertAll(string value, ConvertType enm)
+        public static string ConvertAll(string value, ConvertType type)
         {
-            return ConvertChar(ConvertLength(value, enm));
+            return ConvertChar(ConvertLength(value, type));
         }
         /// <summary>
         /// Names within the limit are only charset-converted; longer ones are cut, then get a
         /// separator and a five-digit random number, so repeated calls give different names.
         /// </summary>
-        public static string ConvertLength(string value, ConvertType enm)
+        public static string ConvertLength(string value, ConvertType type)
         {
-            if (IsValidName(value, enm))
+            if (IsValidName(value, type))
                 return ConvertChar(value);
-            int convertedLength = GetMaxLength(enm);
+            int convertedLength = GetMaxLength(type);
 
             //for index
             string extension = null;
-            if (enm == ConvertType.Index)
+            if (type == ConvertType.Index)
             {
                 // Only the first matching suffix in enum order is kept; a name ending in another
                 // text gets no preserved suffix.
@@ -73,14 +73,14 @@ namespace TelveLia.Driver.Pg
                 // five digits: 30 in all. Trim runs before Substring, so the cut is based on the
                 // trimmed text.
                 result = value.Trim().Substring(0, convertedLength - (randNumber.ToString().Length + 1));
-                if (enm == ConvertType.Index)
+                if (type == ConvertType.Index)
                 {
                     // Index names without a known suffix lose two more characters so "cw" can be
                     // appended and the total stays at the limit.
                     result = result.Substring(0, result.Length - IndexSuffix.cw.ToString().Length);
                 }
                 result = result + StringTable.GetString9() + randNumber.ToString();
-                if (enm == ConvertType.Index)
+                if (type == ConvertType.Index)
                 {
                     result = result + IndexSuffix.cw.ToString();
                 }
@@ -130,9 +130,9 @@ namespace TelveLia.Driver.Pg
         }
         #endregion
         #region private methods
-        private static int GetMaxLength(ConvertType i)
+        private static int GetMaxLength(ConvertType type)
         {
-            switch (i)
+            switch (type)
             {
                 case ConvertType.Table:
                     return TableNameLength;
@@ -146,12 +146,12 @@ namespace TelveLia.Driver.Pg
             }
         }
 
-        private static bool IsValidName(string value, ConvertType i)
+        private static bool IsValidName(string value, ConvertType type)
         {
-            int result = GetMaxLength(i);
-            if (result == 0)
+            int maxLength = GetMaxLength(type);
+            if (maxLength == 0)
                 return false;
-            if (value.Length <= result)
+            if (value.Length <= maxLength)
                 return true;
             return false;
         }

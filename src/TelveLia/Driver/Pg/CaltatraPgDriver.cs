@@ -55,38 +55,38 @@ public class CaltatraPgDriver : CaltatraAbstractDbDriver
     /// <returns></returns>
     public override async Task<ICaltatraDataSource> OpenDataSourceAsync(string source, bool update, string? options = null, CancellationToken cancellationToken = default)
     {
-        string? ret;
+        string? errorMessage;
 
 
         // Throws with the check's message rather than returning, so callers never receive a data
         // source for a source that failed the prefix or connection test.
-        ret = await CheckConnectionAsync(source, options, cancellationToken).ConfigureAwait(false);
+        errorMessage = await CheckConnectionAsync(source, options, cancellationToken).ConfigureAwait(false);
 
-        if (ret != null)
+        if (errorMessage != null)
         {
-            throw new Exception(ret);
+            throw new Exception(errorMessage);
         }
 
-        CaltatraPgDataSource res = new(source, this, _applicationName);
-        CaltatraConnection con = await res.GetConnectionAsync(cancellationToken).ConfigureAwait(false);
-        await using (con.ConfigureAwait(false))
+        CaltatraPgDataSource dataSource = new(source, this, _applicationName);
+        CaltatraConnection connection = await dataSource.GetConnectionAsync(cancellationToken).ConfigureAwait(false);
+        await using (connection.ConfigureAwait(false))
         {
             // Existing layer tables are kept only when the first option key holds the expected
             // value or the whole options string equals the connection-test flag; every other case,
             // including null options, drops them.
-            if (!((GetOptionsValue(options, StringTable.GetString84(), out string? oRet)
-                    && oRet.Equals(StringTable.GetString85(), StringComparison.OrdinalIgnoreCase))
+            if (!((GetOptionsValue(options, StringTable.GetString84(), out string? optionValue)
+                    && optionValue.Equals(StringTable.GetString85(), StringComparison.OrdinalIgnoreCase))
                 || string.Compare(options, StringTable.GetString86(), StringComparison.OrdinalIgnoreCase) == 0)
                 )
             {
                 // This runs on every open that is not told to keep tables, so reopening a source
                 // clears previously registered layers.
-                await res.GetLayerRegistry().DropTablesAsync().ConfigureAwait(false);
+                await dataSource.GetLayerRegistry().DropTablesAsync().ConfigureAwait(false);
             }
         }
 
 
-        return res;
+        return dataSource;
     }
 
 
@@ -179,24 +179,24 @@ public class CaltatraPgDriver : CaltatraAbstractDbDriver
         }
 
 
-        NpgsqlConnectionStringBuilder cs;
-        NpgsqlConnection c;
+        NpgsqlConnectionStringBuilder connectionStringBuilder;
+        NpgsqlConnection connection;
 
 
         try
         {
             // The driver prefix is stripped so Npgsql sees a plain connection string; a 5 second
             // timeout and no pooling keep the probe short and leave no pooled connection behind.
-            cs = new NpgsqlConnectionStringBuilder(source.Remove(0, driverPrefix.Length))
+            connectionStringBuilder = new NpgsqlConnectionStringBuilder(source.Remove(0, driverPrefix.Length))
             {
                 Timeout = 5,
                 Pooling = false
             };
-            c = new();
-            await using (c.ConfigureAwait(false))
+            connection = new();
+            await using (connection.ConfigureAwait(false))
             {
-                c.ConnectionString = cs.ConnectionString;
-                await c.OpenAsync(cancellationToken).ConfigureAwait(false);
+                connection.ConnectionString = connectionStringBuilder.ConnectionString;
+                await connection.OpenAsync(cancellationToken).ConfigureAwait(false);
             }
         }
         catch (Exception ex)
