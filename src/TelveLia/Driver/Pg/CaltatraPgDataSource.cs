@@ -58,8 +58,8 @@ namespace TelveLia.Driver.Pg
                 return new CaltatraPgConnection(transaction.Connection, transaction);
             }
 
-            NpgsqlConnection rv = await dataSource.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
-            return new CaltatraPgConnection(rv);
+            NpgsqlConnection connection = await dataSource.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
+            return new CaltatraPgConnection(connection);
         }
 
         public override async Task<int> ExecuteNonQueryAsync(string commandText, CancellationToken cancellationToken = default)
@@ -138,8 +138,7 @@ namespace TelveLia.Driver.Pg
                 StringTable.GetString68().ToLowerInvariant(), StringTable.GetString69().ToLowerInvariant());
             await ExecuteNonQueryAsync(sql, cancellationToken).ConfigureAwait(false);
 
-            ICaltatraLayer uncasted = await GetLayerAsync(name, cancellationToken).ConfigureAwait(false);
-            CaltatraPgLayer rv = uncasted as CaltatraPgLayer;
+            CaltatraPgLayer rv = await GetLayerAsync(name, cancellationToken).ConfigureAwait(false) as CaltatraPgLayer;
 
             if (rv is null)
                 return null;
@@ -316,8 +315,7 @@ namespace TelveLia.Driver.Pg
                 fields = StringTable.GetString65();
             sql = string.Format(StringTable.GetString66(), fields, layerName, sourceNode, targetNode);
 
-            CaltatraPgLayer rv = new CaltatraPgLayer(layerName, sql, this);
-            return rv;
+            return new CaltatraPgLayer(layerName, sql, this);
         }
 
 

@@ -160,17 +160,17 @@ namespace TelveLia.Driver.Pg
                 // The caller's filter is cloned so that adding the layer filters and overwriting
                 // Fields below never changes the caller's object. A filter that is not ICloneable
                 // is replaced by an empty one, so its conditions are not applied here.
-                ICaltatraQueryFilter flt = (queryFilter as ICloneable)?.Clone() as ICaltatraQueryFilter;
-                if (flt == null)
+                ICaltatraQueryFilter filter = (queryFilter as ICloneable)?.Clone() as ICaltatraQueryFilter;
+                if (filter == null)
                 {
-                    flt = new CaltatraQueryFilter();
+                    filter = new CaltatraQueryFilter();
                 }
 
                 //full queryFilter
-                flt.Filters.AddRange(this.Filters.ToList());
+                filter.Filters.AddRange(this.Filters.ToList());
 
                 //full clause
-                if (flt.Filters.Count == 0)
+                if (filter.Filters.Count == 0)
                 {
                     // This fast path is taken only when no filter applies at all. If the scalar is
                     // not a geometry, execution falls through to the filtered query below instead
@@ -196,10 +196,10 @@ namespace TelveLia.Driver.Pg
                         // The selected column list is replaced by an expression built around the
                         // geometry column, so the command yields one scalar value rather than
                         // feature rows.
-                        flt.Fields = string.Concat(StringTable.GetString127(), GeometryField, StringTable.GetString128());
-                        using (CaltatraPgCommandBuilder cb = new CaltatraPgCommandBuilder(this, command, flt))
+                        filter.Fields = string.Concat(StringTable.GetString127(), GeometryField, StringTable.GetString128());
+                        using (CaltatraPgCommandBuilder commandBuilder = new CaltatraPgCommandBuilder(this, command, filter))
                         {
-                            cb.Prepare();
+                            commandBuilder.Prepare();
 
                             object envelope = await command.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false);
 
@@ -238,13 +238,13 @@ namespace TelveLia.Driver.Pg
         /// <inheritdoc/>
         public override async Task<ICaltatraFeatureReader> SearchAsync(ICaltatraQueryFilter queryFilter = null, CancellationToken cancellationToken = default)
         {
-            ICaltatraQueryFilter flt = (queryFilter as ICloneable)?.Clone() as ICaltatraQueryFilter;
-            if (flt == null)
+            ICaltatraQueryFilter filter = (queryFilter as ICloneable)?.Clone() as ICaltatraQueryFilter;
+            if (filter == null)
             {
-                flt = new CaltatraQueryFilter();
+                filter = new CaltatraQueryFilter();
             }
 
-            flt.Filters.AddRange(this.Filters.ToList());
+            filter.Filters.AddRange(this.Filters.ToList());
 
             var connection = await DataSource.GetConnectionAsync(cancellationToken).ConfigureAwait(false);
             DbCommand command;
@@ -253,9 +253,9 @@ namespace TelveLia.Driver.Pg
             {
                 command = connection.CreateCommand();
 
-                using (CaltatraPgCommandBuilder cb = new CaltatraPgCommandBuilder(this, command, flt))
+                using (CaltatraPgCommandBuilder commandBuilder = new CaltatraPgCommandBuilder(this, command, filter))
                 {
-                    cb.Prepare();
+                    commandBuilder.Prepare();
 
                     DbDataReader reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
                     // The command builder is disposed when this using block ends, but the command
@@ -451,7 +451,7 @@ namespace TelveLia.Driver.Pg
         /// <inheritdoc/>
         public override async Task AddIndexAsync(ICaltatraIndex index, CancellationToken cancellationToken = default)
         {
-            string iName = CaltatraPgConverter.ConvertAll(index.Name, CaltatraPgConverter.ConvertType.Index);
+            string indexName = CaltatraPgConverter.ConvertAll(index.Name, CaltatraPgConverter.ConvertType.Index);
 
             string unique = String.Empty;
             if (index.IsUnique == true)
@@ -481,7 +481,7 @@ namespace TelveLia.Driver.Pg
                 fieldNames = fieldNames.TrimEnd(',');
             }
 
-            string sql = string.Format(StringTable.GetString101(), unique, iName, this._name, type, fieldNames);
+            string sql = string.Format(StringTable.GetString101(), unique, indexName, this._name, type, fieldNames);
             await this.DataSource.ExecuteNonQueryAsync(sql, cancellationToken).ConfigureAwait(false);
         }
 
@@ -719,9 +719,9 @@ namespace TelveLia.Driver.Pg
             else
             {
                 string format;
-                string gType = geometryType.ToString();
+                string geometryTypeName = geometryType.ToString();
                 // Unknown uses a different statement template from every other geometry type.
-                if (string.Compare(gType, CaltatraGeometryType.Unknown.ToString(), StringComparison.OrdinalIgnoreCase) == 0)
+                if (string.Compare(geometryTypeName, CaltatraGeometryType.Unknown.ToString(), StringComparison.OrdinalIgnoreCase) == 0)
                 {
                     format = StringTable.GetString135();
                 }
